@@ -70,10 +70,10 @@ namespace Allabex.Budget.EODConvertors.convert_nach_201301
                                 htmlReport +=
                                     "   Ошибка в строке №" + lineCount + ": Неверный формат файла, информационных полей " +
                                     data.Count() + " (допустимое значение - 6 или 7)." + p1;
-                            AddElement(xSDIP, "NUM_VER", data[1].Trim(), prefix);
-                            AddElement(xSDIP, "PROG_NAME", data[2].Trim(), prefix);
-                            AddElement(xSDIP, "PROG_VER", data[3].Trim(), prefix);
-                            AddElement(xSDIP, "DEP_NUM", data[4].Trim(), prefix);
+                            AddElement(xSDIP, "NUM_VER", data.ElementAtOrDefault(1)?.Trim(), prefix);
+                            AddElement(xSDIP, "PROG_NAME", data.ElementAtOrDefault(2)?.Trim(), prefix);
+                            AddElement(xSDIP, "PROG_VER", data.ElementAtOrDefault(3)?.Trim(), prefix);
+                            AddElement(xSDIP, "DEP_NUM", data.ElementAtOrDefault(4)?.Trim(), prefix);
                             AddElement(xSDIP, "DEP_NAME", "", prefix);
 
                         }
@@ -127,7 +127,16 @@ namespace Allabex.Budget.EODConvertors.convert_nach_201301
                                     AddElement(xOrderSpo, "N_BACC", data[2].Trim(), prefix);
                                     AddElement(xOrderSpo, "N_KBK", data[3].Trim(), prefix);
                                     AddElement(xOrderSpo, "N_OKATO", data[4].Trim(), prefix);
-                                    AddElement(xOrderSpo, "N_TYPE", int.Parse(data[5].Trim()), prefix);
+                                    int nType;
+                                    if (!int.TryParse(data[5].Trim(), out nType))
+                                    {
+                                        htmlReport +=
+                                            "   Ошибка в строке №" + lineCount +
+                                            ": Неверный формат файла, поле N_TYPE указано неверно, строка будет пропущена " + p1;
+                                        xOrderSpo = null;
+                                        continue;
+                                    }
+                                    AddElement(xOrderSpo, "N_TYPE", nType, prefix);
                                     AddElement(xOrderSpo, "N_NUM", data[6].Trim(), prefix);
                                     DateTime dt;
 
@@ -137,10 +146,18 @@ namespace Allabex.Budget.EODConvertors.convert_nach_201301
                                     AddElement(xOrderSpo, "N_RDATE",
                                         DateTime.TryParse(data[8].Trim(), out dt) ? dt.ToString("yyyy-MM-dd") : "",
                                         prefix);
-                                    AddElement(xOrderSpo, "N_SUMMA",
-                                        string.IsNullOrEmpty(data[9].Trim())
-                                            ? decimal.Zero
-                                            : data[9].Trim().ToDecimal(), prefix);
+                                    var nSumma = string.IsNullOrEmpty(data[9].Trim())
+                                        ? decimal.Zero
+                                        : data[9].Trim().ToDecimal();
+                                    if (nSumma.Equals(decimal.MinusOne))
+                                    {
+                                        htmlReport +=
+                                            "   Ошибка в строке №" + lineCount +
+                                            ": Неверный формат файла, сумма указано неверно, строка будет пропущена " + p1;
+                                        xOrderSpo = null;
+                                        continue;
+                                    }
+                                    AddElement(xOrderSpo, "N_SUMMA", nSumma, prefix);
                                     if (data[10].Trim().Length > 250)
                                         AddElement(xOrderSpo, "N_NAZN", data[10].Trim().Substring(0, 250), prefix);
                                     else
@@ -300,16 +317,31 @@ namespace Allabex.Budget.EODConvertors.convert_nach_201301
                                     AddElement(xPaymentInfo, "P_PLAT_BANK", data[16].Trim(), prefix);
                                     if (indUIN1)
                                     {
-                                        AddElement(xPaymentInfo, "P_CUID", Convert.ToInt64(data[17].Trim()).ToString(), prefix);
+                                        long pCuid;
+                                        if (!long.TryParse(data[17].Trim(), out pCuid))
+                                        {
+                                            htmlReport +=
+                                                "   Ошибка в строке №" + lineCount +
+                                                ": Неверный формат файла, поле P_CUID указано неверно, строка будет пропущена " + p1;
+                                            continue;
+                                        }
+                                        AddElement(xPaymentInfo, "P_CUID", pCuid.ToString(), prefix);
                                     }
                                     else
                                     {
                                         AddElement(xPaymentInfo, "P_CUID", data[17].Trim(), prefix);
                                     }
-                                    AddElement(xPaymentInfo, "P_SUMMA_Z",
-                                        string.IsNullOrEmpty(data[18].Trim())
-                                            ? decimal.Zero
-                                            : data[18].Trim().ToDecimal(), prefix);
+                                    var pSummaZ = string.IsNullOrEmpty(data[18].Trim())
+                                        ? decimal.Zero
+                                        : data[18].Trim().ToDecimal();
+                                    if (pSummaZ.Equals(decimal.MinusOne))
+                                    {
+                                        htmlReport +=
+                                            "   Ошибка в строке №" + lineCount +
+                                            ": Неверный формат файла, сумма указано неверно, строка будет пропущена " + p1;
+                                        continue;
+                                    }
+                                    AddElement(xPaymentInfo, "P_SUMMA_Z", pSummaZ, prefix);
                                     for (int i = 0; i < xPaymentInfo.Elements().Count(); i++)
                                     {
                                         var el = xPaymentInfo.Elements().ElementAt(i);

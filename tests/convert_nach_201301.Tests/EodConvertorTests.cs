@@ -104,12 +104,11 @@ namespace convert_nach_201301.Tests
         }
 
         [Theory]
-        [InlineData("H|2|Бюджет|3.1|0101\n" + N32 + "\n" + P, 1, 1, "№1: Неверный формат файла, информационных полей 5 (допустимое значение - 6 или 7).")]
+        [InlineData("H|2\n" + N32 + "\n" + P, 1, 1, "№1: Неверный формат файла, информационных полей 2 (допустимое значение - 6 или 7).")]
         [InlineData(Header + "\n" + N32 + "\nX|1\n" + P, 1, 0, "№3: Неверный формат файла, не соответствует формату!")]
         [InlineData(Header + "\n" + N32 + "|1|2\n" + P, 0, 0, "№2: Неверный формат файла, информационных полей 34 (допустимое значение - 32 или 33).")]
         [InlineData(Header + "\n" + P, 0, 0, "№2: Неверный формат строки, строка должна начинаться с N")]
         [InlineData(Header + "\n" + N32 + "\n" + P + "|1", 1, 0, "№3: Неверный формат файла, информационных полей 20 (допустимое значение - 19).")]
-        [InlineData(Header + "\n" + N32 + "\n" + PHead + "%Card0%" + PTail, 1, 0, "№3: Неверный формат файла, сумма указано неверно, строка будет пропущена")]
         public void ReportsBadLinesAndLeavesThemOut(string text, int nCount, int pCount, string error)
         {
             string report;
@@ -118,6 +117,25 @@ namespace convert_nach_201301.Tests
             Assert.Contains("Ошибка в строке " + error, report);
             Assert.Equal(nCount, xu.Descendants(X + "N").Count());
             Assert.Equal(pCount, xu.Descendants(X + "P").Count());
+            Assert.EndsWith("<b>Конвертер отработал успешно</b></font>", report);
+        }
+
+        [Theory]
+        [InlineData(1, 5, "x", "", 0, "№2: Неверный формат файла, поле N_TYPE указано неверно, строка будет пропущена")]
+        [InlineData(1, 9, "12x", "", 0, "№2: Неверный формат файла, сумма указано неверно, строка будет пропущена")]
+        [InlineData(2, 6, "%Card0%", "", 1, "№3: Неверный формат файла, сумма указано неверно, строка будет пропущена")]
+        [InlineData(2, 18, "12x", "", 1, "№3: Неверный формат файла, сумма указано неверно, строка будет пропущена")]
+        [InlineData(2, 17, "", ",,,,,.t.", 1, "№3: Неверный формат файла, поле P_CUID указано неверно, строка будет пропущена")]
+        public void ReportsBadValuesAndLeavesTheLineOut(int line, int field, string value, string paramString, int nCount, string error)
+        {
+            string report;
+            string[] lines = { Header, N32, P };
+            lines[line] = Set(lines[line], field, value);
+            XDocument xu = Load(paramString, out report, lines);
+
+            Assert.Contains("Ошибка в строке " + error, report);
+            Assert.Equal(nCount, xu.Descendants(X + "N").Count());
+            Assert.Empty(xu.Descendants(X + "P"));
             Assert.EndsWith("<b>Конвертер отработал успешно</b></font>", report);
         }
 
