@@ -28,8 +28,7 @@ namespace Allabex.Budget.EODConvertors.convert_nach_201301
         public XDocument LoadToXDocFromXml(string path, XDocument xsd, DataSet sampleDs, string paramString, out string htmlReport)
         {
             XDocument xu = new XDocument();
-            string htmlRep = "<font color='#000080'>Используется конвертер: <b>convert_nach_201301(" + paramString + ")</b></font><br>";
-            htmlReport = htmlRep;
+            htmlReport = "<font color='#000080'>Используется конвертер: <b>convert_nach_201301(" + paramString + ")</b></font><br>";
             string p1 = "<br>";
             string prefix = BaseUri(xsd);
             bool indKD20 = false;
@@ -91,7 +90,7 @@ namespace Allabex.Budget.EODConvertors.convert_nach_201301
                                     stringSeparatorPos.Add(num);
                                     num = newLine.IndexOf('|', num + 1);
                                 }
-            }
+                            }
 
                             if (data[0].Equals("N") == false && data[0].Equals("P") == false)
                             {
@@ -297,11 +296,11 @@ namespace Allabex.Budget.EODConvertors.convert_nach_201301
                                     AddElement(xPaymentInfo, "P_NUM", data[3].Trim(), prefix);
                                     DateTime dt;
                                     AddElement(xPaymentInfo, "P_DATE",
-                                        DateTime.TryParse(data[4].Trim().ToString().Trim(), out dt)
+                                        DateTime.TryParse(data[4].Trim(), out dt)
                                             ? dt.ToString("yyyy-MM-dd")
                                             : "", prefix);
                                     AddElement(xPaymentInfo, "P_PDATE",
-                                        DateTime.TryParse(data[5].Trim().ToString().Trim(), out dt)
+                                        DateTime.TryParse(data[5].Trim(), out dt)
                                             ? dt.ToString("yyyy-MM-dd")
                                             : "", prefix);
                                     AddElement(xPaymentInfo, "P_SUMMA", temp, prefix);
