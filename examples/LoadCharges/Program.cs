@@ -18,8 +18,8 @@ namespace LoadCharges
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             XDocument xsd = XDocument.Load(args[1]);
             string htmlReport;
-            XDocument xu = new EodConvertor().LoadToXDocFromXml(args[0], xsd, null, args.Length > 2 ? args[2] : "", out htmlReport);
-            Console.WriteLine(xu);
+            XDocument xDoc = new EodConvertor().LoadToXDocFromXml(args[0], xsd, null, args.Length > 2 ? args[2] : "", out htmlReport);
+            Console.WriteLine(xDoc);
             Console.WriteLine(htmlReport);
         }
     }

@@ -27,9 +27,9 @@ namespace Allabex.Budget.EODConvertors.convert_nach_201301
         /// <returns>Возвращает данные загрузки</returns>
         public XDocument LoadToXDocFromXml(string path, XDocument xsd, DataSet sampleDs, string paramString, out string htmlReport)
         {
-            XDocument xu = new XDocument();
+            XDocument xDoc = new XDocument();
             htmlReport = "<font color='#000080'>Используется конвертер: <b>convert_nach_201301(" + paramString + ")</b></font><br>";
-            string p1 = "<br>";
+            string lineBreak = "<br>";
             string prefix = BaseUri(xsd);
             bool indKD20 = false;
             bool indPORT1 = false;
@@ -49,7 +49,7 @@ namespace Allabex.Budget.EODConvertors.convert_nach_201301
 
                 var xSDIP = new XElement(XName.Get("KS", prefix));
                 var xPACKET = new XElement(XName.Get("CHARGE201301", prefix), xSDIP);
-                xu.Add(xPACKET);
+                xDoc.Add(xPACKET);
                 string[] stringSeparators = new[] { "|" };
 
                 XElement xOrderSpo =null;
@@ -68,7 +68,7 @@ namespace Allabex.Budget.EODConvertors.convert_nach_201301
                             if (data.Count() != 6 && data.Count() != 7)
                                 htmlReport +=
                                     "   Ошибка в строке №" + lineCount + ": Неверный формат файла, информационных полей " +
-                                    data.Count() + " (допустимое значение - 6 или 7)." + p1;
+                                    data.Count() + " (допустимое значение - 6 или 7)." + lineBreak;
                             AddElement(xSDIP, "NUM_VER", data.ElementAtOrDefault(1)?.Trim(), prefix);
                             AddElement(xSDIP, "PROG_NAME", data.ElementAtOrDefault(2)?.Trim(), prefix);
                             AddElement(xSDIP, "PROG_VER", data.ElementAtOrDefault(3)?.Trim(), prefix);
@@ -96,7 +96,7 @@ namespace Allabex.Budget.EODConvertors.convert_nach_201301
                             {
                                 htmlReport +=
                                     "   Ошибка в строке №" + lineCount +
-                                    ": Неверный формат файла, не соответствует формату!" + p1;
+                                    ": Неверный формат файла, не соответствует формату!" + lineBreak;
                                 xOrderSpo = null;
                             }
                             else
@@ -108,7 +108,7 @@ namespace Allabex.Budget.EODConvertors.convert_nach_201301
                                         htmlReport +=
                                             "   Ошибка в строке №" + lineCount +
                                             ": Неверный формат файла, информационных полей " + data.Count() +
-                                            " (допустимое значение - 32 или 33)." + p1;
+                                            " (допустимое значение - 32 или 33)." + lineBreak;
                                         xOrderSpo = null;
                                         continue;
                                     }
@@ -131,7 +131,7 @@ namespace Allabex.Budget.EODConvertors.convert_nach_201301
                                     {
                                         htmlReport +=
                                             "   Ошибка в строке №" + lineCount +
-                                            ": Неверный формат файла, поле N_TYPE указано неверно, строка будет пропущена " + p1;
+                                            ": Неверный формат файла, поле N_TYPE указано неверно, строка будет пропущена " + lineBreak;
                                         xOrderSpo = null;
                                         continue;
                                     }
@@ -152,7 +152,7 @@ namespace Allabex.Budget.EODConvertors.convert_nach_201301
                                     {
                                         htmlReport +=
                                             "   Ошибка в строке №" + lineCount +
-                                            ": Неверный формат файла, сумма указано неверно, строка будет пропущена " + p1;
+                                            ": Неверный формат файла, сумма указано неверно, строка будет пропущена " + lineBreak;
                                         xOrderSpo = null;
                                         continue;
                                     }
@@ -267,7 +267,7 @@ namespace Allabex.Budget.EODConvertors.convert_nach_201301
                                     {
                                         htmlReport +=
                                             "   Ошибка в строке №" + lineCount +
-                                            ": Неверный формат строки, строка должна начинаться с N " + p1;
+                                            ": Неверный формат строки, строка должна начинаться с N " + lineBreak;
                                         continue;
                                     }
                                     if (data.Count() != 19)
@@ -275,16 +275,16 @@ namespace Allabex.Budget.EODConvertors.convert_nach_201301
                                         htmlReport +=
                                             "   Ошибка в строке №" + lineCount +
                                             ": Неверный формат файла, информационных полей " + data.Count() +
-                                            " (допустимое значение - 19)." + p1;
+                                            " (допустимое значение - 19)." + lineBreak;
                                         continue;
                                     }
-                                    var temp = data[6].Trim().ToDecimal(); // фильтуем ошибку с суммой %Card0%
-                                    if (temp.Equals(decimal.MinusOne))
+                                    var pSumma = data[6].Trim().ToDecimal(); // фильтуем ошибку с суммой %Card0%
+                                    if (pSumma.Equals(decimal.MinusOne))
                                     {
                                         htmlReport +=
                                             "   Ошибка в строке №" + lineCount +
                                             ": Неверный формат файла, сумма указано неверно, строка будет пропущена " +
-                                            p1;
+                                            lineBreak;
                                         continue;
                                     }
 
@@ -303,7 +303,7 @@ namespace Allabex.Budget.EODConvertors.convert_nach_201301
                                         DateTime.TryParse(data[5].Trim(), out dt)
                                             ? dt.ToString("yyyy-MM-dd")
                                             : "", prefix);
-                                    AddElement(xPaymentInfo, "P_SUMMA", temp, prefix);
+                                    AddElement(xPaymentInfo, "P_SUMMA", pSumma, prefix);
                                     AddElement(xPaymentInfo, "P_NAZN", data[7].Trim(), prefix);
                                     AddElement(xPaymentInfo, "P_PLAT_INN", data[8].Trim(), prefix);
                                     AddElement(xPaymentInfo, "P_PLAT_NAME", data[9].Trim(), prefix);
@@ -321,7 +321,7 @@ namespace Allabex.Budget.EODConvertors.convert_nach_201301
                                         {
                                             htmlReport +=
                                                 "   Ошибка в строке №" + lineCount +
-                                                ": Неверный формат файла, поле P_CUID указано неверно, строка будет пропущена " + p1;
+                                                ": Неверный формат файла, поле P_CUID указано неверно, строка будет пропущена " + lineBreak;
                                             continue;
                                         }
                                         AddElement(xPaymentInfo, "P_CUID", pCuid.ToString(), prefix);
@@ -337,7 +337,7 @@ namespace Allabex.Budget.EODConvertors.convert_nach_201301
                                     {
                                         htmlReport +=
                                             "   Ошибка в строке №" + lineCount +
-                                            ": Неверный формат файла, сумма указано неверно, строка будет пропущена " + p1;
+                                            ": Неверный формат файла, сумма указано неверно, строка будет пропущена " + lineBreak;
                                         continue;
                                     }
                                     AddElement(xPaymentInfo, "P_SUMMA_Z", pSummaZ, prefix);
@@ -374,7 +374,7 @@ namespace Allabex.Budget.EODConvertors.convert_nach_201301
             }
 
             htmlReport += "<font color='#008000'><b>Конвертер отработал успешно</b></font>";
-            return xu;
+            return xDoc;
         }
 
         /// <summary>

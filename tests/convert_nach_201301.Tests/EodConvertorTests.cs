@@ -52,12 +52,12 @@ namespace convert_nach_201301.Tests
         public void ConvertsHeaderChargesAndPayments()
         {
             string report;
-            XDocument xu = Load("", out report, Header, Set(N32, 10, new string('а', 300)), P, N32 + "|1");
+            XDocument xDoc = Load("", out report, Header, Set(N32, 10, new string('а', 300)), P, N32 + "|1");
 
-            XElement ks = xu.Root.Element(X + "KS");
+            XElement ks = xDoc.Root.Element(X + "KS");
             Assert.Equal(new[] { "2", "Бюджет", "3.1", "0101", "" }, ks.Elements().Select(e => e.Value));
             Assert.Equal("true", (string)ks.Element(X + "DEP_NAME").Attribute(Nil));
-            XElement[] n = xu.Root.Elements(X + "N").ToArray();
+            XElement[] n = xDoc.Root.Elements(X + "N").ToArray();
             Assert.Equal(2, n.Length);
             Assert.Equal("0000000000000123", n[0].Element(X + "N_EL_NUM").Value);
             Assert.Equal("0000000000004567", n[0].Element(X + "N_CUID").Value);
@@ -69,7 +69,7 @@ namespace convert_nach_201301.Tests
             Assert.Equal("1", n[1].Element(X + "N_ADMPR_STAT").Value);
             Assert.Equal(49.75m, (decimal)n[0].Element(X + "P").Element(X + "P_SUMMA_Z"));
             Assert.Empty(n[1].Elements(X + "P"));
-            Assert.All(xu.Descendants(), e => Assert.Equal(X, e.Name.Namespace));
+            Assert.All(xDoc.Descendants(), e => Assert.Equal(X, e.Name.Namespace));
             Assert.EndsWith("<b>Конвертер отработал успешно</b></font>", report);
         }
 
@@ -112,11 +112,11 @@ namespace convert_nach_201301.Tests
         public void ReportsBadLinesAndLeavesThemOut(string text, int nCount, int pCount, string error)
         {
             string report;
-            XDocument xu = Load("", out report, text.Split('\n'));
+            XDocument xDoc = Load("", out report, text.Split('\n'));
 
             Assert.Contains("Ошибка в строке " + error, report);
-            Assert.Equal(nCount, xu.Descendants(X + "N").Count());
-            Assert.Equal(pCount, xu.Descendants(X + "P").Count());
+            Assert.Equal(nCount, xDoc.Descendants(X + "N").Count());
+            Assert.Equal(pCount, xDoc.Descendants(X + "P").Count());
             Assert.EndsWith("<b>Конвертер отработал успешно</b></font>", report);
         }
 
@@ -131,11 +131,11 @@ namespace convert_nach_201301.Tests
             string report;
             string[] lines = { Header, N32, P };
             lines[line] = Set(lines[line], field, value);
-            XDocument xu = Load(paramString, out report, lines);
+            XDocument xDoc = Load(paramString, out report, lines);
 
             Assert.Contains("Ошибка в строке " + error, report);
-            Assert.Equal(nCount, xu.Descendants(X + "N").Count());
-            Assert.Empty(xu.Descendants(X + "P"));
+            Assert.Equal(nCount, xDoc.Descendants(X + "N").Count());
+            Assert.Empty(xDoc.Descendants(X + "P"));
             Assert.EndsWith("<b>Конвертер отработал успешно</b></font>", report);
         }
 
