@@ -47,12 +47,12 @@ namespace Allabex.Budget.EODConvertors.convert_nach_201301
 
                 int lineCount = 0;
 
-                var xSDIP = new XElement(XName.Get("KS", prefix));
-                var xPACKET = new XElement(XName.Get("CHARGE201301", prefix), xSDIP);
+                var xKS = new XElement(XName.Get("KS", prefix));
+                var xPACKET = new XElement(XName.Get("CHARGE201301", prefix), xKS);
                 xDoc.Add(xPACKET);
                 string[] stringSeparators = new[] { "|" };
 
-                XElement xOrderSpo =null;
+                XElement xCharge =null;
                 while (!sr.EndOfStream)
                 {
                     string newLine = sr.ReadLine();
@@ -69,11 +69,11 @@ namespace Allabex.Budget.EODConvertors.convert_nach_201301
                                 htmlReport +=
                                     "   Ошибка в строке №" + lineCount + ": Неверный формат файла, информационных полей " +
                                     data.Count() + " (допустимое значение - 6 или 7)." + lineBreak;
-                            AddElement(xSDIP, "NUM_VER", data.ElementAtOrDefault(1)?.Trim(), prefix);
-                            AddElement(xSDIP, "PROG_NAME", data.ElementAtOrDefault(2)?.Trim(), prefix);
-                            AddElement(xSDIP, "PROG_VER", data.ElementAtOrDefault(3)?.Trim(), prefix);
-                            AddElement(xSDIP, "DEP_NUM", data.ElementAtOrDefault(4)?.Trim(), prefix);
-                            AddElement(xSDIP, "DEP_NAME", "", prefix);
+                            AddElement(xKS, "NUM_VER", data.ElementAtOrDefault(1)?.Trim(), prefix);
+                            AddElement(xKS, "PROG_NAME", data.ElementAtOrDefault(2)?.Trim(), prefix);
+                            AddElement(xKS, "PROG_VER", data.ElementAtOrDefault(3)?.Trim(), prefix);
+                            AddElement(xKS, "DEP_NUM", data.ElementAtOrDefault(4)?.Trim(), prefix);
+                            AddElement(xKS, "DEP_NAME", "", prefix);
 
                         }
                         else
@@ -97,7 +97,7 @@ namespace Allabex.Budget.EODConvertors.convert_nach_201301
                                 htmlReport +=
                                     "   Ошибка в строке №" + lineCount +
                                     ": Неверный формат файла, не соответствует формату!" + lineBreak;
-                                xOrderSpo = null;
+                                xCharge = null;
                             }
                             else
                             {
@@ -109,40 +109,40 @@ namespace Allabex.Budget.EODConvertors.convert_nach_201301
                                             "   Ошибка в строке №" + lineCount +
                                             ": Неверный формат файла, информационных полей " + data.Count() +
                                             " (допустимое значение - 32 или 33)." + lineBreak;
-                                        xOrderSpo = null;
+                                        xCharge = null;
                                         continue;
                                     }
 
-                                    xOrderSpo = new XElement(XName.Get("N", prefix));
+                                    xCharge = new XElement(XName.Get("N", prefix));
                                     if (indPORT1 == false)
                                     {
                                         string _str = "0000000000000000" + data[1].Trim();
-                                        AddElement(xOrderSpo, "N_EL_NUM", Utils.Right(_str, 16), prefix);
+                                        AddElement(xCharge, "N_EL_NUM", Utils.Right(_str, 16), prefix);
                                     }
                                     else
                                     {
-                                        AddElement(xOrderSpo, "N_EL_NUM", data[1].Trim(), prefix);
+                                        AddElement(xCharge, "N_EL_NUM", data[1].Trim(), prefix);
                                     }
-                                    AddElement(xOrderSpo, "N_BACC", data[2].Trim(), prefix);
-                                    AddElement(xOrderSpo, "N_KBK", data[3].Trim(), prefix);
-                                    AddElement(xOrderSpo, "N_OKATO", data[4].Trim(), prefix);
+                                    AddElement(xCharge, "N_BACC", data[2].Trim(), prefix);
+                                    AddElement(xCharge, "N_KBK", data[3].Trim(), prefix);
+                                    AddElement(xCharge, "N_OKATO", data[4].Trim(), prefix);
                                     int nType;
                                     if (!int.TryParse(data[5].Trim(), out nType))
                                     {
                                         htmlReport +=
                                             "   Ошибка в строке №" + lineCount +
                                             ": Неверный формат файла, поле N_TYPE указано неверно, строка будет пропущена " + lineBreak;
-                                        xOrderSpo = null;
+                                        xCharge = null;
                                         continue;
                                     }
-                                    AddElement(xOrderSpo, "N_TYPE", nType, prefix);
-                                    AddElement(xOrderSpo, "N_NUM", data[6].Trim(), prefix);
+                                    AddElement(xCharge, "N_TYPE", nType, prefix);
+                                    AddElement(xCharge, "N_NUM", data[6].Trim(), prefix);
                                     DateTime dt;
 
-                                    AddElement(xOrderSpo, "N_DATE",
+                                    AddElement(xCharge, "N_DATE",
                                         DateTime.TryParse(data[7].Trim(), out dt) ? dt.ToString("yyyy-MM-dd") : "",
                                         prefix);
-                                    AddElement(xOrderSpo, "N_RDATE",
+                                    AddElement(xCharge, "N_RDATE",
                                         DateTime.TryParse(data[8].Trim(), out dt) ? dt.ToString("yyyy-MM-dd") : "",
                                         prefix);
                                     var nSumma = string.IsNullOrEmpty(data[9].Trim())
@@ -153,41 +153,41 @@ namespace Allabex.Budget.EODConvertors.convert_nach_201301
                                         htmlReport +=
                                             "   Ошибка в строке №" + lineCount +
                                             ": Неверный формат файла, сумма указано неверно, строка будет пропущена " + lineBreak;
-                                        xOrderSpo = null;
+                                        xCharge = null;
                                         continue;
                                     }
-                                    AddElement(xOrderSpo, "N_SUMMA", nSumma, prefix);
+                                    AddElement(xCharge, "N_SUMMA", nSumma, prefix);
                                     if (data[10].Trim().Length > 250)
-                                        AddElement(xOrderSpo, "N_NAZN", data[10].Trim().Substring(0, 250), prefix);
+                                        AddElement(xCharge, "N_NAZN", data[10].Trim().Substring(0, 250), prefix);
                                     else
-                                        AddElement(xOrderSpo, "N_NAZN", data[10].Trim(), prefix);
+                                        AddElement(xCharge, "N_NAZN", data[10].Trim(), prefix);
 
-                                    AddElement(xOrderSpo, "N_PLAT_INN", data[11].Trim(), prefix);
+                                    AddElement(xCharge, "N_PLAT_INN", data[11].Trim(), prefix);
                                     if (data[12].Trim().Length > 250)
-                                        AddElement(xOrderSpo, "N_PLAT_NAME", data[12].Trim().Substring(0, 250),
+                                        AddElement(xCharge, "N_PLAT_NAME", data[12].Trim().Substring(0, 250),
                                             prefix);
                                     else
-                                        AddElement(xOrderSpo, "N_PLAT_NAME", data[12].Trim(), prefix);
+                                        AddElement(xCharge, "N_PLAT_NAME", data[12].Trim(), prefix);
 
-                                    AddElement(xOrderSpo, "N_PLAT_CPP", data[13].Trim(), prefix);
+                                    AddElement(xCharge, "N_PLAT_CPP", data[13].Trim(), prefix);
                                     if (data[14].Trim().Length > 250)
-                                        AddElement(xOrderSpo, "N_PLAT_ADDR", data[14].Trim().Substring(0, 250),
+                                        AddElement(xCharge, "N_PLAT_ADDR", data[14].Trim().Substring(0, 250),
                                             prefix);
                                     else
-                                        AddElement(xOrderSpo, "N_PLAT_ADDR", data[14].Trim(), prefix);
+                                        AddElement(xCharge, "N_PLAT_ADDR", data[14].Trim(), prefix);
                                     if (data[15].Trim().Length > 250)
-                                        AddElement(xOrderSpo, "N_PLAT_PASP", data[15].Trim().Substring(0, 250),
+                                        AddElement(xCharge, "N_PLAT_PASP", data[15].Trim().Substring(0, 250),
                                             prefix);
                                     else
-                                        AddElement(xOrderSpo, "N_PLAT_PASP", data[15].Trim(), prefix);
+                                        AddElement(xCharge, "N_PLAT_PASP", data[15].Trim(), prefix);
 
-                                    AddElement(xOrderSpo, "N_PC_EL_NUM", data[16].Trim(), prefix);
-                                    AddElement(xOrderSpo, "N_AN_PR", data[17].Trim(), prefix);
-                                    AddElement(xOrderSpo, "N_DEP_NUM", data[18].Trim(), prefix);
+                                    AddElement(xCharge, "N_PC_EL_NUM", data[16].Trim(), prefix);
+                                    AddElement(xCharge, "N_AN_PR", data[17].Trim(), prefix);
+                                    AddElement(xCharge, "N_DEP_NUM", data[18].Trim(), prefix);
                                     if (1 <= data[19].Trim().Length && data[19].Trim().Length <= 16 && indKD20 == false)
                                     {
                                         string _str = "0000000000000000" + data[19].Trim();
-                                        AddElement(xOrderSpo, "N_CUID", Utils.Right(_str, 16), prefix);
+                                        AddElement(xCharge, "N_CUID", Utils.Right(_str, 16), prefix);
                                     }
                                     else
                                     {
@@ -217,36 +217,36 @@ namespace Allabex.Budget.EODConvertors.convert_nach_201301
                                                     .PadLeft(11, '0');
 
                                         }
-                                        AddElement(xOrderSpo, "N_CUID", _str, prefix);
+                                        AddElement(xCharge, "N_CUID", _str, prefix);
                                     }
                                     if (data[20].Trim().Length > 250)
-                                        AddElement(xOrderSpo, "N_OSN_DOC", data[20].Trim().Substring(0, 250), prefix);
+                                        AddElement(xCharge, "N_OSN_DOC", data[20].Trim().Substring(0, 250), prefix);
                                     else
-                                        AddElement(xOrderSpo, "N_OSN_DOC", data[20].Trim(), prefix);
+                                        AddElement(xCharge, "N_OSN_DOC", data[20].Trim(), prefix);
 
-                                    AddElement(xOrderSpo, "N_OSN_NUM", data[21].Trim(), prefix);
-                                    AddElement(xOrderSpo, "N_OSN_DATE",
+                                    AddElement(xCharge, "N_OSN_NUM", data[21].Trim(), prefix);
+                                    AddElement(xCharge, "N_OSN_DATE",
                                         DateTime.TryParse(data[22].Trim(), out dt) ? dt.ToString("yyyy-MM-dd") : "",
                                         prefix);
                                     if (data[23].Trim().Length > 250)
-                                        AddElement(xOrderSpo, "N_OSN_NOTE", data[23].Trim().Substring(0, 250),
+                                        AddElement(xCharge, "N_OSN_NOTE", data[23].Trim().Substring(0, 250),
                                             prefix);
                                     else
-                                        AddElement(xOrderSpo, "N_OSN_NOTE", data[23].Trim(), prefix);
-                                    AddElement(xOrderSpo, "N_STATUS", data[24].Trim(), prefix);
-                                    AddElement(xOrderSpo, "N_UIN", data[25].Trim(), prefix);
-                                    AddElement(xOrderSpo, "N_EIP1", data[26].Trim(), prefix);
-                                    AddElement(xOrderSpo, "N_EIP2", data[27].Trim(), prefix);
-                                    AddElement(xOrderSpo, "N_SNILS", data[28].Trim(), prefix);
-                                    AddElement(xOrderSpo, "N_CITIZENSHIP", data[29].Trim(), prefix);
-                                    AddElement(xOrderSpo, "N_DOC_TYPE", data[30].Trim(), prefix);
-                                    AddElement(xOrderSpo, "N_DOC_NUM", data[31].Trim(), prefix);
+                                        AddElement(xCharge, "N_OSN_NOTE", data[23].Trim(), prefix);
+                                    AddElement(xCharge, "N_STATUS", data[24].Trim(), prefix);
+                                    AddElement(xCharge, "N_UIN", data[25].Trim(), prefix);
+                                    AddElement(xCharge, "N_EIP1", data[26].Trim(), prefix);
+                                    AddElement(xCharge, "N_EIP2", data[27].Trim(), prefix);
+                                    AddElement(xCharge, "N_SNILS", data[28].Trim(), prefix);
+                                    AddElement(xCharge, "N_CITIZENSHIP", data[29].Trim(), prefix);
+                                    AddElement(xCharge, "N_DOC_TYPE", data[30].Trim(), prefix);
+                                    AddElement(xCharge, "N_DOC_NUM", data[31].Trim(), prefix);
                                     if (data.Count() == 33)
-                                        AddElement(xOrderSpo, "N_ADMPR_STAT", data[32].Trim(), prefix);
+                                        AddElement(xCharge, "N_ADMPR_STAT", data[32].Trim(), prefix);
 
-                                    for (int i = 0; i < xOrderSpo.Elements().Count(); i++)
+                                    for (int i = 0; i < xCharge.Elements().Count(); i++)
                                     {
-                                        var el = xOrderSpo.Elements().ElementAt(i);
+                                        var el = xCharge.Elements().ElementAt(i);
                                         string val = el.Value;
                                         LineInfoAnnotation ann = new LineInfoAnnotation
                                         {
@@ -258,8 +258,8 @@ namespace Allabex.Budget.EODConvertors.convert_nach_201301
 
                                         el.AddAnnotation(ann);
                                     }
-                                    xOrderSpo.AddAnnotation(new DataAnnotation() { Document = true });
-                                    xPACKET.Add(xOrderSpo);
+                                    xCharge.AddAnnotation(new DataAnnotation() { Document = true });
+                                    xPACKET.Add(xCharge);
                                 }
                                 if (data[0].Equals("P"))
                                 {
@@ -357,9 +357,9 @@ namespace Allabex.Budget.EODConvertors.convert_nach_201301
                                     }
                                     xPaymentInfo.AddAnnotation(new DataAnnotation() { Document = true });
 
-                                    if (xOrderSpo != null)
+                                    if (xCharge != null)
                                     {
-                                        xOrderSpo.Add(xPaymentInfo);
+                                        xCharge.Add(xPaymentInfo);
                                     }
                                 }
 
@@ -391,11 +391,11 @@ namespace Allabex.Budget.EODConvertors.convert_nach_201301
         /// <summary>
         /// Добавляет элемент
         /// </summary>
-        /// <param name="list">Список</param>
+        /// <param name="parent">Родительский элемент</param>
         /// <param name="name">Имя</param>
         /// <param name="value">Значение</param>
         /// <param name="ns">Пространство имен</param>
-        private static void AddElement(XElement list, string name, object value, string ns)
+        private static void AddElement(XElement parent, string name, object value, string ns)
         {
             #region Подготовка элемента
 
@@ -418,7 +418,7 @@ namespace Allabex.Budget.EODConvertors.convert_nach_201301
             }
             #endregion
 
-            list.Add(el);
+            parent.Add(el);
         }
 
     }
